@@ -262,7 +262,7 @@ namespace TCPClientZ
                         fileNameD = new string[num];
                         // The receive folder is resolved against the current directory at call
                         // time, with a trailing separator kept for the prefix check.
-                        string receiveDir = Path.GetFullPath(Directory.GetCurrentDirectory() + "\\receive\\");
+                        string receiveDir = Path.GetFullPath(Path.Combine(Directory.GetCurrentDirectory(), "receive") + Path.DirectorySeparatorChar);
                         for (int i = 0; i < num; i++)
                         {
                             // Every received name goes through ReceivePath before anything is
