@@ -173,20 +173,11 @@ namespace TcpPublicLibrary
             return Encoding.Default.GetString(Read(length));
         }
 
-        //读满count字节，对方提前断开则失败
+        //读满count字节，对方提前断开则抛出异常
         private byte[] Read(int count)
         {
             byte[] buf = new byte[count];
-            int done = 0;
-            while (done < count)
-            {
-                int n = stream.Read(buf, done, count - done);
-                if (n == 0)
-                {
-                    throw new IOException("连接已被对方关闭");
-                }
-                done += n;
-            }
+            stream.ReadExactly(buf, 0, count);
             return buf;
         }
     }

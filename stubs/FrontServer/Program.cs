@@ -136,16 +136,7 @@ namespace FrontServer
         static byte[] Read(NetworkStream stream, int count)
         {
             byte[] buf = new byte[count];
-            int done = 0;
-            while (done < count)
-            {
-                int n = stream.Read(buf, done, count - done);
-                if (n == 0)
-                {
-                    throw new IOException("连接已被对方关闭");
-                }
-                done += n;
-            }
+            stream.ReadExactly(buf, 0, count);
             return buf;
         }
     }
