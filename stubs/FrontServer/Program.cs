@@ -74,9 +74,10 @@ namespace FrontServer
                     File.WriteAllBytes(Path.Combine(folder, names[2 * i + 1]), Read(stream, Convert.ToInt32(names[2 * i + 2])));
                 }
             }
-            else if (h[3] == "2" && names[0] != "0")
+            string reply = null;
+            if (h[3] == "2" && names[0] != "0")
             {
-                string reply = names[0];
+                reply = names[0];
                 for (int i = 1; i < names.Length; i++)
                 {
                     string path = Path.Combine(folder, names[i]);
@@ -88,23 +89,20 @@ namespace FrontServer
                     }
                     reply += "|" + names[i] + "|" + new FileInfo(path).Length;
                 }
-                SendHead(stream, records.Length, "00000", "2");
-                foreach (string record in records)
-                {
-                    SendRecord(stream, record);
-                }
+            }
+            SendHead(stream, records.Length, "00000", reply == null ? "0" : "2");
+            foreach (string record in records)
+            {
+                SendRecord(stream, record);
+            }
+            if (reply != null)
+            {
                 SendRecord(stream, reply);
                 for (int i = 1; i < names.Length; i++)
                 {
                     byte[] body = File.ReadAllBytes(Path.Combine(folder, names[i]));
                     stream.Write(body, 0, body.Length);
                 }
-                return;
-            }
-            SendHead(stream, records.Length, "00000", "0");
-            foreach (string record in records)
-            {
-                SendRecord(stream, record);
             }
         }
 
