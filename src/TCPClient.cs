@@ -82,9 +82,9 @@ namespace TCPClientZ
                 {
                     // Every IPv4 address overwrites the field, so the last one in AddressList is
                     // sent. If none is found, the field stays null.
-                    if (System.Net.Sockets.AddressFamily.InterNetwork.ToString() == ((System.Net.IPAddress)addr).AddressFamily.ToString())
+                    if (System.Net.Sockets.AddressFamily.InterNetwork.ToString() == addr.AddressFamily.ToString())
                     {
-                        head[4] = ((System.Net.IPAddress)addr).ToString();
+                        head[4] = addr.ToString();
                     }
                 }
 
