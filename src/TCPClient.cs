@@ -155,7 +155,7 @@ namespace TCPClientZ
                 // head[1] was set from sendData.Length, so this walks every record.
                 for (num = 0; num < Convert.ToInt32(head[1]); num++)
                 {
-                    byte[] tempBuffer1 = System.Text.Encoding.Default.GetBytes(sendData[num]);
+                    byte[] tempBuffer1 = Encoding.Default.GetBytes(sendData[num]);
 
                     // Each record is preceded by a 6-byte space-padded length in Default-encoding
                     // bytes, not characters. For example, a 12-byte record is sent as "12" padded
@@ -173,7 +173,7 @@ namespace TCPClientZ
                 {
                     // The file list record follows the data records, and the file bodies follow in
                     // the same order as the list, so the server can pair names, sizes and content.
-                    byte[] filenames1 = System.Text.Encoding.Default.GetBytes(filecount);
+                    byte[] filenames1 = Encoding.Default.GetBytes(filecount);
                     if (Gereral.BufToByte(Convert.ToString(filenames1.Length), buf, dataHead, ' ', 0) == -1)
                     {
                         throw new Exception("1方式文件记录头转换错误");
@@ -191,7 +191,7 @@ namespace TCPClientZ
                 }
                 else if (tranWay == 2)
                 {
-                    byte[] filenames2 = System.Text.Encoding.Default.GetBytes(filecount);
+                    byte[] filenames2 = Encoding.Default.GetBytes(filecount);
                     if (Gereral.BufToByte(Convert.ToString(filenames2.Length), buf, dataHead, ' ', 0) == -1)
                     {
                         throw new Exception("2方式文件记录头转换错误");
