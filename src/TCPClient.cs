@@ -52,7 +52,7 @@ namespace TCPClientZ
             byte[] buf;
             int num = 0;
             int ret;//交易状态
-            string filecount = null;
+            string fileList = null;
             reciveData = null;
             fileNameD = null;
 
@@ -113,7 +113,7 @@ namespace TCPClientZ
 
                 if (tranWay == 1)
                 {
-                    filecount = fileName.Length.ToString();
+                    fileList = fileName.Length.ToString();
                     for (int i = 0; i < fileName.Length; i++)
                     {
                         if (fileName[i] == null || fileName[i].Length == 0)
@@ -128,16 +128,16 @@ namespace TCPClientZ
                         // Mode 1 list format is count|name|length per file. For example, two files
                         // give "2|a.txt|100|b.txt|20". Only the bare file name is sent; the path
                         // stays local.
-                        filecount += "|" + file.Name+"|" + file.Length; 
+                        fileList += "|" + file.Name+"|" + file.Length; 
                     }
                 }
                 else if (tranWay == 2)
                 {
-                    filecount = fileName.Length.ToString();
+                    fileList = fileName.Length.ToString();
                     for (int i = 0; i < fileName.Length; i++)
                     {
                         // Mode 2 sends the given strings as they are, with no file check.
-                        filecount = filecount + "|" + fileName[i];
+                        fileList = fileList + "|" + fileName[i];
                     }
                 }
 
@@ -173,7 +173,7 @@ namespace TCPClientZ
                 {
                     // The file list record follows the data records, and the file bodies follow in
                     // the same order as the list, so the server can pair names, sizes and content.
-                    byte[] filenames1 = Encoding.Default.GetBytes(filecount);
+                    byte[] filenames1 = Encoding.Default.GetBytes(fileList);
                     if (Gereral.BufToByte(Convert.ToString(filenames1.Length), buf, dataHead, ' ', 0) == -1)
                     {
                         throw new Exception("1方式文件记录头转换错误");
@@ -191,7 +191,7 @@ namespace TCPClientZ
                 }
                 else if (tranWay == 2)
                 {
-                    byte[] filenames2 = Encoding.Default.GetBytes(filecount);
+                    byte[] filenames2 = Encoding.Default.GetBytes(fileList);
                     if (Gereral.BufToByte(Convert.ToString(filenames2.Length), buf, dataHead, ' ', 0) == -1)
                     {
                         throw new Exception("2方式文件记录头转换错误");
