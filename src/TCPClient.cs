@@ -155,33 +155,33 @@ namespace TCPClientZ
                 // head[1] was set from sendData.Length, so this walks every record.
                 for (num = 0; num < Convert.ToInt32(head[1]); num++)
                 {
-                    byte[] tempBuffer1 = Encoding.Default.GetBytes(sendData[num]);
+                    byte[] recordBytes = Encoding.Default.GetBytes(sendData[num]);
 
                     // Each record is preceded by a 6-byte space-padded length in Default-encoding
                     // bytes, not characters. For example, a 12-byte record is sent as "12" padded
                     // to 6.
-                    if (Gereral.BufToByte(Convert.ToString(tempBuffer1.Length), buf, dataHead, ' ', 0) == -1)
+                    if (Gereral.BufToByte(Convert.ToString(recordBytes.Length), buf, dataHead, ' ', 0) == -1)
                     {
                         throw new Exception("数据记录头转换错误");
                     }
                     tc.SendDataB(buf);
 
-                    tc.SendDataB(tempBuffer1);
+                    tc.SendDataB(recordBytes);
                 }
 
                 if (tranWay == 1)
                 {
                     // The file list record follows the data records, and the file bodies follow in
                     // the same order as the list, so the server can pair names, sizes and content.
-                    byte[] filenames1 = Encoding.Default.GetBytes(fileList);
-                    if (Gereral.BufToByte(Convert.ToString(filenames1.Length), buf, dataHead, ' ', 0) == -1)
+                    byte[] fileListBytes = Encoding.Default.GetBytes(fileList);
+                    if (Gereral.BufToByte(Convert.ToString(fileListBytes.Length), buf, dataHead, ' ', 0) == -1)
                     {
                         throw new Exception("1方式文件记录头转换错误");
                     }
 
                     tc.SendDataB(buf);
 
-                    tc.SendDataB(filenames1);
+                    tc.SendDataB(fileListBytes);
 
                     //传输文件
                     for (int i = 0; i < fileName.Length; i++)
@@ -191,15 +191,15 @@ namespace TCPClientZ
                 }
                 else if (tranWay == 2)
                 {
-                    byte[] filenames2 = Encoding.Default.GetBytes(fileList);
-                    if (Gereral.BufToByte(Convert.ToString(filenames2.Length), buf, dataHead, ' ', 0) == -1)
+                    byte[] fileListBytes = Encoding.Default.GetBytes(fileList);
+                    if (Gereral.BufToByte(Convert.ToString(fileListBytes.Length), buf, dataHead, ' ', 0) == -1)
                     {
                         throw new Exception("2方式文件记录头转换错误");
                     }
 
                     tc.SendDataB(buf);
 
-                    tc.SendDataB(filenames2);
+                    tc.SendDataB(fileListBytes);
 
                 }
 
@@ -226,11 +226,11 @@ namespace TCPClientZ
                     if (string.Equals(tranCode, "10001"))
                     {
                         //发送柜员号
-                        string[] temp = sendData[0].Split('|');
+                        string[] signIn = sendData[0].Split('|');
                         // A sign-in record carries the teller number in its second |-separated
                         // field. The teller and net numbers are static, so every TCPClient
                         // instance shares the signed-in state.
-                        _tellerNo = temp[1];
+                        _tellerNo = signIn[1];
                         _netNo = "000";
                     }
 
@@ -255,10 +255,10 @@ namespace TCPClientZ
                         {
                             throw new Exception("接收文件记录出错");
                         }
-                        string[] temp1 = recfilename[0].Split('|');                        
+                        string[] fileItems = recfilename[0].Split('|');                        
                         // The list layout is count|name|size|name|size. For file i, the name is at
                         // index 2i+1 and the size at 2i+2.
-                        num = Convert.ToInt32(temp1[0]);
+                        num = Convert.ToInt32(fileItems[0]);
                         fileNameD = new string[num];
                         // The receive folder is resolved against the current directory at call
                         // time, with a trailing separator kept for the prefix check.
@@ -267,8 +267,8 @@ namespace TCPClientZ
                         {
                             // Every received name goes through ReceivePath before anything is
                             // written.
-                            fileNameD[i] = ReceivePath(receiveDir, temp1[2 * i + 1]);
-                            if (tc.ReceiveFile(fileNameD[i], Convert.ToUInt64(temp1[2 * i + 2])) == -1)
+                            fileNameD[i] = ReceivePath(receiveDir, fileItems[2 * i + 1]);
+                            if (tc.ReceiveFile(fileNameD[i], Convert.ToUInt64(fileItems[2 * i + 2])) == -1)
                             {
                                 throw new Exception("接收【" + i.ToString() + "】文件错误");
                             }
